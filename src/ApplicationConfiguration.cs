@@ -1,0 +1,14 @@
+// To customize application configuration such as set high DPI settings or default font,
+// see https://aka.ms/applicationconfiguration.
+namespace FilesObfuscator
+{
+    static class ApplicationConfiguration
+    {
+        public static void Initialize()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.SetHighDpiMode(HighDpiMode.SystemAware);
+        }
+    }
+}
