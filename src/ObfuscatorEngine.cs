@@ -253,7 +253,7 @@ namespace FilesObfuscator
             }
             string TempFileName = FI.Name.Substring(4, FI.Name.Length - 9);
 
-            long Index = FI.Name.Length + FileSize;
+            long Index = TempFileName.Length + FileSize;
 
             while (Index > 400)
             {
