@@ -1,7 +1,11 @@
 using System;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace FilesObfuscator
@@ -10,6 +14,8 @@ namespace FilesObfuscator
     {
         public delegate void TeminationFunc(RiprodutionFinishedEventArgs e);
         public delegate void RefreshFunc();
+        public event EventHandler<RiprodutionFinishedEventArgs> RiprodutionFinished;
+        FileSystemInfo[] Entries;
 
         private System.ComponentModel.IContainer components;
         private System.Windows.Forms.Label lbFolder;
@@ -19,12 +25,15 @@ namespace FilesObfuscator
         private System.Windows.Forms.TextBox txtPassword;
         private System.Windows.Forms.Button btnObfuscate;
         private System.Windows.Forms.Button btnDeobfuscate;
+        private System.Windows.Forms.Button btnOpen;
+        private System.Windows.Forms.CheckBox chkTempCopy;
         private System.Windows.Forms.ListBox lstFiles;
         private System.Windows.Forms.ListBox lstLog;
 
         public frmMain()
         {
             InitializeComponent();
+            RiprodutionFinished += frmMain_RiprodutionFinished;
         }
 
         private void btnBrowse_Click(object sender, EventArgs e)
@@ -53,7 +62,8 @@ namespace FilesObfuscator
             }
 
             ObfuscatorEngine Engine = new ObfuscatorEngine(txtPassword.Text);
-            foreach (FileSystemInfo Entry in new DirectoryInfo(txtFolder.Text).GetFileSystemInfos())
+            Entries = new DirectoryInfo(txtFolder.Text).GetFileSystemInfos();
+            foreach (FileSystemInfo Entry in Entries)
             {
                 string RealName = "";
                 if (Entry.Extension == ".obfu")
@@ -97,6 +107,102 @@ namespace FilesObfuscator
             }
         }
 
+        private void btnOpen_Click(object sender, EventArgs e)
+        {
+            if (lstFiles.SelectedIndex < 0 || !(Entries[lstFiles.SelectedIndex] is FileInfo FI))
+            {
+                return;
+            }
+
+            ObfuscatorEngine Engine = new ObfuscatorEngine(txtPassword.Text);
+            RiprodutionFinishedEventArgs Args = new RiprodutionFinishedEventArgs();
+            Args.DirectRun = !chkTempCopy.Checked;
+            Args.FileObfuscatedName = FI.FullName;
+            Args.TeminationFunc = Finished => Log(Finished.DirectRun ? Engine.EncryptFile(new FileInfo(Finished.FileName)) : DeleteFile(Finished.FileName));
+            Args.RefreshFunc = RefreshList;
+
+            if (!Args.DirectRun && (FI = CopyToTempFolder(FI)) == null)
+            {
+                return;
+            }
+
+            Args.FileName = Path.Combine(FI.DirectoryName, Engine.DecryptFileName(FI));
+            Log(Engine.DecryptFile(FI));
+            if (!File.Exists(Args.FileName))
+            {
+                if (!Args.DirectRun)
+                {
+                    Log(DeleteFile(FI.FullName));
+                }
+                return;
+            }
+            RefreshList();
+
+            Process Runner = null;
+            try
+            {
+                Runner = Process.Start(Args.FileName);
+                Log("Run: " + Args.FileName);
+            }
+            catch (Exception ex)
+            {
+                Log("Run fault for: " + Args.FileName + "(" + ex.Message + ")");
+            }
+
+            Task.Run(() =>
+            {
+                Runner?.WaitForExit();
+                RiprodutionFinished?.Invoke(this, Args);
+            });
+        }
+
+        private FileInfo CopyToTempFolder(FileInfo FI)
+        {
+            string TempFileName = Path.Combine(Path.GetTempPath(), FI.Name);
+            bool Completed = false;
+
+            using (WebClient WebClient = new WebClient())
+            using (frmProgressBar ProgressBar = new frmProgressBar())
+            {
+                WebClient.DownloadFileCompleted += (sender, e) => Completed = true;
+                WebClient.DownloadFileAsync(new Uri(FI.FullName), TempFileName);
+                ProgressBar.TempFileName = TempFileName;
+                ProgressBar.OrigFileSize = FI.Length;
+                ProgressBar.WebClient = WebClient;
+                ProgressBar.ShowDialog(this);
+
+                while (!Completed)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(10);
+                }
+
+                if (ProgressBar.Terminated)
+                {
+                    Log("Copy cancelled: " + FI.Name);
+                    Log(DeleteFile(TempFileName));
+                    return null;
+                }
+            }
+            Log("Copy: " + FI.Name + " to " + TempFileName);
+            return new FileInfo(TempFileName);
+        }
+
+        private string DeleteFile(string FileName)
+        {
+            File.Delete(FileName);
+            return "Delete: " + FileName;
+        }
+
+        private void frmMain_RiprodutionFinished(object sender, RiprodutionFinishedEventArgs e)
+        {
+            Invoke(new MethodInvoker(() =>
+            {
+                e.TeminationFunc(e);
+                e.RefreshFunc();
+            }));
+        }
+
         private void Log(string Line)
         {
             lstLog.TopIndex = lstLog.Items.Add(Line);
@@ -120,6 +226,8 @@ namespace FilesObfuscator
             this.txtPassword = new System.Windows.Forms.TextBox();
             this.btnObfuscate = new System.Windows.Forms.Button();
             this.btnDeobfuscate = new System.Windows.Forms.Button();
+            this.btnOpen = new System.Windows.Forms.Button();
+            this.chkTempCopy = new System.Windows.Forms.CheckBox();
             this.lstFiles = new System.Windows.Forms.ListBox();
             this.lstLog = new System.Windows.Forms.ListBox();
             this.SuspendLayout();
@@ -185,12 +293,32 @@ namespace FilesObfuscator
             this.btnDeobfuscate.UseVisualStyleBackColor = true;
             this.btnDeobfuscate.Click += new System.EventHandler(this.btnDeobfuscate_Click);
             //
+            // btnOpen
+            //
+            this.btnOpen.Location = new System.Drawing.Point(268, 88);
+            this.btnOpen.Name = "btnOpen";
+            this.btnOpen.Size = new System.Drawing.Size(120, 35);
+            this.btnOpen.TabIndex = 5;
+            this.btnOpen.Text = "Open";
+            this.btnOpen.UseVisualStyleBackColor = true;
+            this.btnOpen.Click += new System.EventHandler(this.btnOpen_Click);
+            //
+            // chkTempCopy
+            //
+            this.chkTempCopy.Location = new System.Drawing.Point(400, 93);
+            this.chkTempCopy.Name = "chkTempCopy";
+            this.chkTempCopy.Size = new System.Drawing.Size(272, 25);
+            this.chkTempCopy.TabIndex = 6;
+            this.chkTempCopy.Text = "Open from a temporary copy";
+            this.chkTempCopy.UseVisualStyleBackColor = true;
+            //
             // lstFiles
             //
             this.lstFiles.Location = new System.Drawing.Point(12, 132);
             this.lstFiles.Name = "lstFiles";
             this.lstFiles.Size = new System.Drawing.Size(660, 200);
             this.lstFiles.TabIndex = 7;
+            this.lstFiles.DoubleClick += new System.EventHandler(this.btnOpen_Click);
             //
             // lstLog
             //
@@ -211,6 +339,8 @@ namespace FilesObfuscator
             this.Controls.Add(this.txtPassword);
             this.Controls.Add(this.btnObfuscate);
             this.Controls.Add(this.btnDeobfuscate);
+            this.Controls.Add(this.btnOpen);
+            this.Controls.Add(this.chkTempCopy);
             this.Controls.Add(this.lstFiles);
             this.Controls.Add(this.lstLog);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedSingle;

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Windows.Forms;
 using Xunit;
 
@@ -23,6 +24,7 @@ namespace FilesObfuscator.Tests
         {
             Form.Dispose();
             Directory.Delete(Folder, true);
+            File.Delete(Folder + ".ran");
         }
 
         void Click(string Button, string Password)
@@ -35,6 +37,65 @@ namespace FilesObfuscator.Tests
 
         Dictionary<string, string> Tree() => Directory.GetFileSystemEntries(Folder, "*", SearchOption.AllDirectories)
             .ToDictionary(P => P.Substring(Folder.Length), P => File.Exists(P) ? Convert.ToBase64String(File.ReadAllBytes(P)) : "");
+
+        // Under Mono only a file with the run bit starts: a script that records what it read of itself, obfuscated.
+        string ScriptText => "#!/bin/sh\ncat \"$0\" > \"" + Folder + ".ran\"\n";
+
+        string Script()
+        {
+            string Name = Path.Combine(Folder, Path.GetFileName(Folder) + ".sh");
+            File.WriteAllText(Name, ScriptText);
+            Chmod(Name);
+            Click("btnObfuscate", "secret");
+            return Items("lstFiles").Single(L => L.EndsWith(".sh")).Split(' ')[0];
+        }
+
+        static void Chmod(string Name) => Process.Start("chmod", "+x \"" + Name + "\"").WaitForExit();
+
+        string[] Open(string ObfuscatedName, bool TempCopy, int Steps)
+        {
+            int Before = Items("lstLog").Length;
+            ((CheckBox)Form.Controls["chkTempCopy"]).Checked = TempCopy;
+            ((ListBox)Form.Controls["lstFiles"]).SelectedIndex = Array.FindIndex(Items("lstFiles"), L => L.StartsWith(ObfuscatedName));
+            ((Button)Form.Controls["btnOpen"]).PerformClick();
+
+            Stopwatch Watch = Stopwatch.StartNew();
+            while (Items("lstLog").Length < Before + Steps && Watch.Elapsed.TotalSeconds < 20)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            return Items("lstLog").Skip(Before).ToArray();
+        }
+
+        [Fact]
+        public void OpenInPlaceRunsThePlainFileThenObfuscatesItAgain()
+        {
+            string ObfuscatedName = Script();
+            var Obfuscated = Tree();
+            string Name = Path.GetFileName(Folder) + ".sh";
+
+            Assert.Equal(new[] { "Deobfuscate: " + Name, "Run: " + Path.Combine(Folder, Name), "Obfuscate: " + Name }, Open(ObfuscatedName, false, 3));
+            Assert.Equal(ScriptText, File.ReadAllText(Folder + ".ran"));
+            Assert.Equal(Obfuscated, Tree());
+        }
+
+        [Fact]
+        public void OpenFromTempCopyRunsTheCopyThenDeletesIt()
+        {
+            string ObfuscatedName = Script();
+            var Obfuscated = Tree();
+            string Copy = Path.Combine(Path.GetTempPath(), ObfuscatedName);
+            string PlainCopy = Path.Combine(Path.GetTempPath(), Path.GetFileName(Folder) + ".sh");
+            // The copy keeps the run bit of a file already in its place.
+            File.WriteAllText(Copy, "");
+            Chmod(Copy);
+
+            Assert.Equal(new[] { "Copy: " + ObfuscatedName + " to " + Copy, "Deobfuscate: " + Path.GetFileName(PlainCopy), "Run: " + PlainCopy, "Delete: " + PlainCopy }, Open(ObfuscatedName, true, 4));
+            Assert.Equal(ScriptText, File.ReadAllText(Folder + ".ran"));
+            Assert.Equal(Obfuscated, Tree());
+            Assert.False(File.Exists(PlainCopy) || File.Exists(Copy));
+        }
 
         [Fact]
         public void ObfuscateRenamesAndScramblesAllButTheChosenFolder()
