@@ -306,14 +306,14 @@ namespace FilesObfuscator
             //Buffer for reading and writing data
             byte[] Data = new byte[CryptLen];
 
-            FileStream FS = File.Open(FI.FullName, FileMode.Open);
+            using FileStream FS = File.Open(FI.FullName, FileMode.Open);
             FS.Seek(0, SeekOrigin.Begin);
             CryptLen = FS.Read(Data, 0, CryptLen);
             FS.Close();
 
             Data = BytesXOR(Data, Password);
 
-            FileStream rFs = File.Open(FI.FullName, FileMode.Open);
+            using FileStream rFs = File.Open(FI.FullName, FileMode.Open);
             rFs.Seek(0, SeekOrigin.Begin);
             rFs.Write(Data, 0, CryptLen);
             rFs.Close();

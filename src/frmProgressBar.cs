@@ -27,7 +27,7 @@ namespace FilesObfuscator
             InitializeComponent();
         }
 
-        private void frmProgressBar_Shown(object sender, EventArgs e)
+        private async void frmProgressBar_Shown(object sender, EventArgs e)
         {
             FI = new System.IO.FileInfo(TempFileName);
             long FileSize = 0;
@@ -45,7 +45,7 @@ namespace FilesObfuscator
                 ProgrBarAvvanzamento.Value = x;
                 lbPerc.Text = (x.ToString() + "%");
                 System.Windows.Forms.Application.DoEvents();
-                Thread.Sleep(1000);
+                await Task.Delay(100);
             }
             ProgrBarAvvanzamento.Value = 0;
             lbPerc.Text = "0%";
