@@ -321,7 +321,7 @@ namespace FilesObfuscator
 
         public void DecryptFileData(FileInfo FI, int DataEncryptLen = 1024)
         {
-            EncryptFileData(FI, 1024);
+            EncryptFileData(FI, DataEncryptLen);
         }
 
         public string EncryptFolder(DirectoryInfo DI)
@@ -493,12 +493,12 @@ namespace FilesObfuscator
         public string GetMD5(string Str)
         {
             using MD5 md5 = MD5.Create();
-            return BitConverter.ToString(md5.ComputeHash(ASCIIEncoding.ASCII.GetBytes(Str))).Replace("-", "");
+            return BitConverter.ToString(md5.ComputeHash(Encoding.ASCII.GetBytes(Str))).Replace("-", "");
         }
 
         public static string Base64Encode(string plainText)
         {
-            var plainTextBytes = System.Text.Encoding.UTF8.GetBytes(plainText);
+            var plainTextBytes = Encoding.UTF8.GetBytes(plainText);
             return Convert.ToBase64String(plainTextBytes);
         }
     }
