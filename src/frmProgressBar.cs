@@ -41,16 +41,15 @@ namespace FilesObfuscator
                     FileSize = FI.Length;
                 }
 
-                int x = Convert.ToInt32(FileSize * 100 / OrigFileSize);
-                ProgrBarAvvanzamento.Value = x;
-                lbPerc.Text = (x.ToString() + "%");
+                int Perc = Convert.ToInt32(FileSize * 100 / OrigFileSize);
+                ProgrBarAvvanzamento.Value = Perc;
+                lbPerc.Text = Perc.ToString() + "%";
                 System.Windows.Forms.Application.DoEvents();
                 await Task.Delay(100);
             }
             ProgrBarAvvanzamento.Value = 0;
             lbPerc.Text = "0%";
             Close();
-            return;
         }
 
 
